@@ -54,5 +54,14 @@ movie.Play();
 stopped.Wait(TimeSpan.FromSeconds(10));
 Console.WriteLine($"Progress events: {progress}; frame: {frameSize}");
 
+// Export to a file of raw frames.
+string file = Path.Combine(folder, "holiday.avi");
+int percent = -1;
+ManualResetEventSlim exported = new ManualResetEventSlim();
+movie.ExportProgressChanged += e => { percent = e.Percent; if (e.Percent == 100) { exported.Set(); } };
+movie.Export(file, Movie.ExportFileOption.NormalSize);
+exported.Wait(TimeSpan.FromSeconds(10));
+Console.WriteLine($"Exported: {percent}%, {new FileInfo(file).Length} bytes");
+
 movie.Dispose();
 Directory.Delete(folder, true);

@@ -153,4 +153,45 @@ public class MovieTests : IDisposable
         Assert.Equal(count, frames);
         Assert.Equal(new[] { PlaybackState.Playing, PlaybackState.Paused, PlaybackState.Playing, PlaybackState.Stopped, PlaybackState.Playing, PlaybackState.Stopped, PlaybackState.Playing }, states);
     }
+
+    [Theory]
+    [InlineData(Movie.ExportFileOption.NormalSize, 10, Green)]
+    [InlineData(Movie.ExportFileOption.SmallSize, 5, Red)]
+    public void ExportWritesTheFramesUntil100(Movie.ExportFileOption option, int frames, uint secondFrame)
+    {
+        using Movie movie = new Movie();
+        movie.Videos = List(Clip(Media(Red, Green), 0, 400));
+        string file = Path.Combine(m_folder, "movie.avi");
+        List<int> percents = new List<int>();
+        ManualResetEventSlim done = new ManualResetEventSlim();
+        movie.ExportProgressChanged += e => { percents.Add(e.Percent); if (e.Percent == 100) done.Set(); };
+
+        Assert.True(movie.Export(file, option));
+        Assert.True(done.Wait(5000));
+        Assert.Equal(percents.OrderBy(percent => percent), percents);
+        Assert.Single(percents, 100);
+        Assert.Equal(frames * FrameSize, new FileInfo(file).Length);
+        movie.Videos = List(Clip(file, 0, 400));
+        Assert.Equal(secondFrame, Pixel(movie, 40));
+    }
+
+    [Fact]
+    public void CancelExportDeletesTheFileAndExportToAMissingFolderFails()
+    {
+        using Movie movie = new Movie();
+        movie.Videos = List(Clip(Media(Red), 0, 400));
+        string file = Path.Combine(m_folder, "movie.avi");
+        bool? canceled = null;
+        int events = 0;
+        ManualResetEventSlim progress = new ManualResetEventSlim();
+        movie.ExportProgressChanged += e => { events++; canceled ??= movie.CancelExport(); progress.Set(); };
+
+        Assert.False(movie.Export(Path.Combine(m_folder, "gone", "movie.avi"), Movie.ExportFileOption.NormalSize));
+        Assert.True(movie.Export(file, Movie.ExportFileOption.NormalSize));
+        Assert.True(progress.Wait(5000));
+        Thread.Sleep(100);
+        Assert.True(canceled);
+        Assert.Equal(1, events);
+        Assert.False(File.Exists(file));
+    }
 }

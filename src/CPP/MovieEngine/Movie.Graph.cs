@@ -92,6 +92,70 @@ namespace Calvirel.BrabeLor.MovieEngine
 
         #endregion
 
+        /// <summary>
+        /// Starts the export of the movie into the file and returns; ExportProgressChanged tells its percent, up to 100.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool Export(string file, ExportFileOption option)
+        {
+            this.ReleaseExport();
+
+            this.m_pTimelineExport = CTimeline.Create();
+            this.m_pGraphHelperExport = CGraphHelper.Create();
+
+            //the timeline as the setters build it: videos, the black filler, musics and graphics.
+            TimeSpan stop = TimeSpan.Zero;
+
+            if (this.m_videos.Count > 0)
+            {
+                this.ConstructVideos(this.m_pTimelineExport, m_videos);
+                stop = this.m_videos[m_videos.Count - 1].ReferenceStopTime;
+            }
+
+            int hr = this.m_pTimelineExport->AddImageSource(0xFF000000, stop.Ticks, uint.MaxValue);
+            this.ConstructMusics(this.m_pTimelineExport, m_musics);
+            this.AddGraphics(this.m_pTimelineExport, m_graphics);
+            hr = this.m_pTimelineExport->GenerateTimeline(0);
+
+            IntPtr exportEvent = Marshal.GetFunctionPointerForDelegate(m_exportEventHandler);
+            hr = this.m_pGraphHelperExport->RenderToFile(this.m_pTimelineExport, m_pFeedback, file, (int)option, exportEvent);
+
+            if (hr < 0)
+            {
+                Trace.Warning("Movie: Error when export to {0}. hr: {1:X}", file, hr);
+                return false;
+            }
+
+            this.m_exportFile = file;
+            this.m_isExporting = true;
+
+            hr = this.m_pGraphHelperExport->Run();
+
+            if (hr < 0)
+            {
+                Trace.Warning("Movie: Error when run the export. hr: {0:X}", hr);
+                this.m_isExporting = false;
+                return false;
+            }
+
+            return true;
+        }
+
+        unsafe private void ReleaseExport()
+        {
+            if (null != m_pGraphHelperExport)
+            {
+                this.m_pGraphHelperExport->Release();
+                this.m_pGraphHelperExport = null;
+            }
+
+            if (null != m_pTimelineExport)
+            {
+                this.m_pTimelineExport->Release();
+                this.m_pTimelineExport = null;
+            }
+        }
+
         unsafe private void ConfigureGraphHelper(CTimeline* pTimeline, CGraphHelper* pGraphHelper)
         {
             int hr = pGraphHelper->RenderTimeline(pTimeline, m_pFeedback, Marshal.GetFunctionPointerForDelegate(m_graphEventHandler));

@@ -126,6 +126,8 @@ namespace Calvirel.BrabeLor.MovieEngine
 
         unsafe private void ReleaseWinSDK()
         {
+            this.ReleaseExport();
+
             if (null != m_pGraphHelper)
             {
                 this.m_pGraphHelper->Release();

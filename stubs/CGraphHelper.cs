@@ -185,14 +185,11 @@ public unsafe struct CGraphHelper
         {
             lock (state)
             {
-                if (state.FilterState == _FilterState.State_Running && state.Position >= state.Timeline->Length)
+                bool atEnd = state.FilterState == _FilterState.State_Running && state.Position >= state.Timeline->Length;
+
+                if (atEnd)
                 {
                     state.FilterState = _FilterState.State_Stopped;
-                    state.File?.Dispose();
-                    state.File = null;
-                    state.Worker = null;
-                    ((delegate* unmanaged<void>)state.GraphEvent)();
-                    return;
                 }
 
                 if (state.FilterState != _FilterState.State_Running)
@@ -204,6 +201,12 @@ public unsafe struct CGraphHelper
                     }
 
                     state.Worker = null;
+
+                    if (atEnd)
+                    {
+                        ((delegate* unmanaged<void>)state.GraphEvent)();
+                    }
+
                     return;
                 }
 

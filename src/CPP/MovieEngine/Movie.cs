@@ -26,7 +26,7 @@ namespace Calvirel.BrabeLor.MovieEngine
         /// <summary>Fires when the playback state progress of the playback.</summary>
         public virtual event PlaybackProgressEventHandler PlaybackProgressChanged;
 
-        protected virtual void raise_PlaybackProgressChanged(object kind, PlaybackProgressEventArgs args)
+        protected virtual void raise_PlaybackProgressChanged(object sender, PlaybackProgressEventArgs args)
         {
             PlaybackProgressEventHandler handler = null;
 
@@ -34,7 +34,7 @@ namespace Calvirel.BrabeLor.MovieEngine
 
             if (handler != null)
             {
-                handler(kind, args);
+                handler(sender, args);
             }
 
             return;
@@ -398,7 +398,7 @@ namespace Calvirel.BrabeLor.MovieEngine
                     //clear videos.
                     hr = this.m_pTimeline->ClearMedias();
 
-                    TimeSpan stopInMilseconds = TimeSpan.Zero;
+                    TimeSpan stopTime = TimeSpan.Zero;
 
                     //construct videos
                     if (this.m_videos.Count > 0)
@@ -406,8 +406,8 @@ namespace Calvirel.BrabeLor.MovieEngine
                         this.ConstructVideos(this.m_pTimeline, m_videos);
 
                         //add black clip to filled the timeline.
-                        stopInMilseconds = this.m_videos[m_videos.Count - 1].ReferenceStopTime;
-                        hr = this.m_pTimeline->AddImageSource(0xFF000000, stopInMilseconds.Ticks, uint.MaxValue);
+                        stopTime = this.m_videos[m_videos.Count - 1].ReferenceStopTime;
+                        hr = this.m_pTimeline->AddImageSource(0xFF000000, stopTime.Ticks, uint.MaxValue);
 
                         hr = this.m_pTimeline->GenerateTimeline(0);
                     }
@@ -415,12 +415,12 @@ namespace Calvirel.BrabeLor.MovieEngine
                     else if (this.m_musics.Count > 0)
                     {
                         //add black screen to fill the timeline
-                        hr = this.m_pTimeline->AddImageSource(0xFF000000, stopInMilseconds.Ticks, uint.MaxValue);
+                        hr = this.m_pTimeline->AddImageSource(0xFF000000, stopTime.Ticks, uint.MaxValue);
                         hr = this.m_pTimeline->GenerateTimeline(0);
                     }
                     else
                     {
-                        hr = this.m_pTimeline->AddImageSource(0xFF000000, stopInMilseconds.Ticks, uint.MaxValue);
+                        hr = this.m_pTimeline->AddImageSource(0xFF000000, stopTime.Ticks, uint.MaxValue);
                         hr = this.m_pTimeline->GenerateTimeline(1);
                     }
 
@@ -522,14 +522,14 @@ namespace Calvirel.BrabeLor.MovieEngine
         /// <summary>Fires when the vedio data is updated.</summary>
         public virtual event VideoStreamUpdatedHandler VideoStreamUpdated;
 
-        protected virtual void raise_VideoStreamUpdated(VideoStreamUpdatedEventArgs value0)
+        protected virtual void raise_VideoStreamUpdated(VideoStreamUpdatedEventArgs args)
         {
             VideoStreamUpdatedHandler handler = null;
             handler = this.VideoStreamUpdated;
 
             if (handler != null)
             {
-                handler(value0);
+                handler(args);
             }
 
             return;
@@ -549,9 +549,9 @@ namespace Calvirel.BrabeLor.MovieEngine
 
             if (m_playbackState == PlaybackState.Playing)
             {
-                TimeSpan CurrentPosition = TimeSpan.FromSeconds(time);
-                TimeSpan Duration = this.Duration;
-                raise_PlaybackProgressChanged(this, new PlaybackProgressEventArgs(m_name, CurrentPosition, Duration));
+                TimeSpan position = TimeSpan.FromSeconds(time);
+                TimeSpan duration = this.Duration;
+                raise_PlaybackProgressChanged(this, new PlaybackProgressEventArgs(m_name, position, duration));
             }
         }
 

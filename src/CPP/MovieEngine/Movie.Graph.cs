@@ -41,18 +41,14 @@ namespace Calvirel.BrabeLor.MovieEngine
             get { return new TimeSpan(this.m_pGraphHelper->GetCurrentTime()); }
         }
 
-        protected virtual void raise_PlaybackStateChanged(object kind, PlaybackState state)
+        protected virtual void raise_PlaybackStateChanged(object sender, PlaybackState state)
         {
-            PlaybackStateChangedEventHandler handler = null;
-
-            handler = PlaybackStateChanged;
+            PlaybackStateChangedEventHandler handler = PlaybackStateChanged;
 
             if (handler != null)
             {
-                handler(kind, state);
+                handler(sender, state);
             }
-
-            return;
         }
 
         #region Tunnels

@@ -28,16 +28,12 @@ namespace Calvirel.BrabeLor.MovieEngine
 
         protected virtual void raise_PlaybackProgressChanged(object sender, PlaybackProgressEventArgs args)
         {
-            PlaybackProgressEventHandler handler = null;
-
-            handler = PlaybackProgressChanged;
+            PlaybackProgressEventHandler handler = PlaybackProgressChanged;
 
             if (handler != null)
             {
                 handler(sender, args);
             }
-
-            return;
         }
 
         /// <summary>Fires on exporting progress updated.</summary>
@@ -45,16 +41,12 @@ namespace Calvirel.BrabeLor.MovieEngine
 
         protected void raise_ExportProgressChanged(ExportProgressEventArgs args)
         {
-            ExportProgressEventHandler handler = null;
-
-            handler = ExportProgressChanged;
+            ExportProgressEventHandler handler = ExportProgressChanged;
 
             if (handler != null)
             {
                 handler(args);
             }
-
-            return;
         }
 
         #endregion
@@ -159,7 +151,6 @@ namespace Calvirel.BrabeLor.MovieEngine
 
             if (this.m_pGraphHelper != null)
             {
-                int hr = 0;
                 TimeSpan duration = this.Duration;
                 TimeSpan position = this.CurrentPosition;
 
@@ -169,7 +160,7 @@ namespace Calvirel.BrabeLor.MovieEngine
                     this.GoTo(TimeSpan.Zero);
                 }
 
-                hr = this.m_pGraphHelper->Run();
+                int hr = this.m_pGraphHelper->Run();
 
                 if (hr < 0)
                 {
@@ -191,8 +182,6 @@ namespace Calvirel.BrabeLor.MovieEngine
                 m_playbackState = PlaybackState.Paused;
                 this.raise_PlaybackStateChanged(this, PlaybackState.Paused);
             }
-
-            return;
         }
 
         /// <summary>
@@ -267,8 +256,7 @@ namespace Calvirel.BrabeLor.MovieEngine
 
             if (state == _FilterState.State_Running)
             {
-                int hr = 0;
-                hr = this.m_pGraphHelperExport->Stop();
+                int hr = this.m_pGraphHelperExport->Stop();
 
                 if (hr < 0)
                 {
@@ -366,8 +354,7 @@ namespace Calvirel.BrabeLor.MovieEngine
                 }
 
                 //update movie's length
-                TimeSpan length = this.UpdateDuration();
-                this.m_duration = length;
+                this.m_duration = this.UpdateDuration();
             }
         }
 
@@ -433,8 +420,7 @@ namespace Calvirel.BrabeLor.MovieEngine
                 }
 
                 //update movie's length
-                TimeSpan length = this.UpdateDuration();
-                this.m_duration = length;
+                this.m_duration = this.UpdateDuration();
             }
         }
 
@@ -492,17 +478,14 @@ namespace Calvirel.BrabeLor.MovieEngine
                 }
 
                 //update movie's length
-                TimeSpan length = this.UpdateDuration();
-                this.m_duration = length;
+                this.m_duration = this.UpdateDuration();
             }
         }
 
         //--------------------- preview help routine -------------------------
         public unsafe IntPtr GetSampleAt(TimeSpan position)
         {
-            IntPtr buffer = (IntPtr)this.m_pTimeline->RenderBitmapAt(position.Ticks);
-
-            return buffer;
+            return (IntPtr)this.m_pTimeline->RenderBitmapAt(position.Ticks);
         }
 
         /// <summary>
@@ -512,8 +495,7 @@ namespace Calvirel.BrabeLor.MovieEngine
         {
             get
             {
-                TimeSpan duration = this.m_duration;
-                return duration;
+                return this.m_duration;
             }
         }
 
@@ -524,15 +506,12 @@ namespace Calvirel.BrabeLor.MovieEngine
 
         protected virtual void raise_VideoStreamUpdated(VideoStreamUpdatedEventArgs args)
         {
-            VideoStreamUpdatedHandler handler = null;
-            handler = this.VideoStreamUpdated;
+            VideoStreamUpdatedHandler handler = this.VideoStreamUpdated;
 
             if (handler != null)
             {
                 handler(args);
             }
-
-            return;
         }
 
         /// <summary>
@@ -572,13 +551,10 @@ namespace Calvirel.BrabeLor.MovieEngine
         {
             if (videos == null) { return; }
 
-            IMovieElement video = null;
             int hr = 0;
 
-            foreach (IMovieElement element in videos)
+            foreach (IMovieElement video in videos)
             {
-                video = element;
-
                 //skip blank element.
                 if (video.LibraryType == LibraryName.NONE) { continue; }
 
@@ -624,8 +600,6 @@ namespace Calvirel.BrabeLor.MovieEngine
                     continue;
                 }
             }
-
-            return;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -689,8 +663,7 @@ namespace Calvirel.BrabeLor.MovieEngine
                 }
             }
 
-            TimeSpan result = maxDuration;
-            return result;
+            return maxDuration;
         }
 
 
